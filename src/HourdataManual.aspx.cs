@@ -78,7 +78,7 @@ namespace ALRENIA
                 var checkStamp = start.AddHours(-2);
                 var startDate = checkStamp.ToString("yyyy-MM-dd HH") + ":00:00";
                 var endDate = checkStamp.ToString("yyyy-MM-dd HH") + ":59:59";
-                var url = "https://interactions.example/get-interaction-details.html/v2.0?key=YOUR_API_KEY&start_date=" + startDate + "&end_date=" + endDate;
+                var url = WebConfigurationManager.AppSettings["interactionApiUrl"] + "&start_date=" + startDate + "&end_date=" + endDate;
                 string jsonResult = "";
                 // This setting is process-wide. It affects every later HttpWebRequest in the
                 // application domain, not just this one.
@@ -136,9 +136,9 @@ namespace ALRENIA
             System.DateTime time = DateTime.Now;
             string shortDate = time.ToShortDateString();
 
-            string donwloadTaskPath = (@"D:\SODTemp\bigbasketlog");
+            string donwloadTaskPath = (WebConfigurationManager.AppSettings["logFolder"]);
             var path = donwloadTaskPath;
-            var subPath = DateTime.Now.ToString("yyyyMMddhhmmss") + "_HoursLogCall";
+            var subPath = DateTime.Now.ToString("yyyyMMddHHmmss") + "_HoursLogCall";
             var fileName = subPath + ".txt";
             var fullPath = Path.Combine(path, fileName);
             if (!File.Exists(fullPath))
