@@ -1,0 +1,103 @@
+using System.Net;
+using System.Text.Json.Nodes;
+using System.Text.RegularExpressions;
+using Xunit;
+
+// Runs against the site that stubs/start serves and reads what lands in run/.
+public class HourdataManualTests
+{
+    const string Page = "http://localhost:8080/HourdataManual.aspx";
+    static readonly string Run = FindRun();
+    static readonly HttpClient Http = new();
+
+    static string FindRun()
+    {
+        var dir = AppContext.BaseDirectory;
+        while (!Directory.Exists(Path.Combine(dir, "stubs"))) dir = Path.GetDirectoryName(dir)!;
+        return Path.Combine(dir, "run");
+    }
+
+    static T Poll<T>(Func<T?> find, string what) where T : class
+    {
+        for (var until = DateTime.Now.AddSeconds(30); DateTime.Now < until; Thread.Sleep(250))
+            if (find() is T found) return found;
+        throw new Xunit.Sdk.XunitException("timed out waiting for " + what);
+    }
+
+    // Writes the data file with two records of the hour two hours back and one of the hour before.
+    static string WriteRecords()
+    {
+        var id = Guid.NewGuid().ToString("N");
+        var hour = DateTime.Now.AddHours(-2).ToString("yyyy-MM-dd HH");
+        var before = DateTime.Now.AddHours(-3).ToString("yyyy-MM-dd HH");
+        File.WriteAllText(Path.Combine(Run, "interactions.json"), $$"""
+            [{"unique_id": "{{id}}-1", "call_datetime": "{{hour}}:05:30", "call_duration": "120", "agent_name": "Asha", "extra_field": "x"},
+             {"unique_id": "{{id}}-2", "call_datetime": "{{hour}}:59:59", "call_duration": "n/a"},
+             {"unique_id": "{{id}}-3", "call_datetime": "{{before}}:30:00", "call_duration": "60"}]
+            """);
+        return id;
+    }
+
+    static List<JsonNode> Calls(string id) =>
+        (File.Exists(Path.Combine(Run, "sqlserver.jsonl")) ? File.ReadAllLines(Path.Combine(Run, "sqlserver.jsonl")) : [])
+            .Where(l => l.Contains(id)).Select(l => JsonNode.Parse(l)!).ToList();
+
+    [Fact]
+    public async Task PageLoadStoresTheHourAndLogsTheReply()
+    {
+        var id = WriteRecords();
+        Assert.Equal(HttpStatusCode.OK, (await Http.GetAsync(Page)).StatusCode);
+
+        var call = Poll(() => Calls(id).FirstOrDefault(), "the stored procedure call");
+        Assert.Equal("Insert_interactionAPIV2", (string?)call["procedure"]);
+        Assert.Equal("@tblDisposition", (string?)call["parameter"]);
+        var rows = call["rows"]!.AsArray();
+        Assert.Equal(new[] { id + "-1", id + "-2" }, rows.Select(r => (string?)r!["unique_id"]));
+        Assert.Equal(120, (int?)rows[0]!["call_duration"]);
+        Assert.Null(rows[1]!["call_duration"]);
+        Assert.Equal(DateTime.Now.AddHours(-2).ToString("yyyy-MM-dd HH") + ":05:30", (string?)rows[0]!["call_datetime"]);
+        Assert.Equal("Asha", (string?)rows[0]!["agent_name"]);
+        Assert.False(rows[0]!.AsObject().ContainsKey("extra_field"));
+
+        var log = Poll(() => Directory.GetFiles(Path.Combine(Run, "logs"), "*_HoursLogCall.txt")
+            .FirstOrDefault(f => File.ReadAllText(f).Contains(id + "-2")), "the raw-reply file");
+        Assert.Matches(@"^\d{14}_HoursLogCall\.txt$", Path.GetFileName(log));
+        Assert.Contains("DATA:[{\"interaction_details\"", File.ReadAllText(log));
+        Assert.DoesNotContain(id + "-3", File.ReadAllText(log));
+    }
+
+    [Fact]
+    public async Task ButtonFetchesTheHourOnTheRequest()
+    {
+        var id = WriteRecords();
+        var form = await Http.GetStringAsync(Page);
+        string Field(string name) => WebUtility.HtmlDecode(Regex.Match(form, $"id=\"{name}\" value=\"([^\"]*)\"").Groups[1].Value);
+        var post = await Http.PostAsync(Page, new FormUrlEncodedContent(new Dictionary<string, string>
+        {
+            ["__VIEWSTATE"] = Field("__VIEWSTATE"),
+            ["__EVENTVALIDATION"] = Field("__EVENTVALIDATION"),
+            ["Button1"] = "Button",
+        }));
+        Assert.Equal(HttpStatusCode.OK, post.StatusCode);
+        // The GET's worker, the postback's worker and the click each store the hour once.
+        Poll(() => Calls(id).Count == 3 ? "" : null, "three calls");
+    }
+
+    [Fact]
+    public async Task ApiFailureMailsSupport()
+    {
+        File.Delete(Path.Combine(Run, "interactions.json"));
+        var inbox = Path.Combine(Run, "mail", "new");
+        var seen = Directory.Exists(inbox) ? Directory.GetFiles(inbox).ToHashSet() : [];
+        await Http.GetAsync(Page);
+
+        var mail = Poll(() => Directory.Exists(inbox) ? Directory.GetFiles(inbox).Where(f => !seen.Contains(f))
+            .Select(File.ReadAllText).FirstOrDefault(m => m.Contains("Error1")) : null, "the alert mail");
+        Assert.Matches(@"(?m)^Subject: .*Error1\r?$", mail);
+        Assert.Matches(@"(?m)^From: .*<noreply@alerts\.example>\r?$", mail);
+        Assert.Matches(@"(?m)^To: support@alerts\.example\r?$", mail);
+        Assert.Contains("Content-Type: text/html", mail);
+        Assert.Contains("System.Net.WebException", mail);
+        Assert.Contains("(500) Internal Server Error", mail);
+    }
+}
