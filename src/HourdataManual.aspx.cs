@@ -125,33 +125,36 @@ namespace ALRENIA
 
 
         }
+        static readonly object logFileLock = new object();
         /// <summary>
         /// Writes the raw reply under a name stamped to the second. Two calls within the same
-        /// second append to one file instead of creating a second one.
+        /// second, from any thread, append to one file instead of creating a second one.
         /// </summary>
         public void CallLogFile(String strvalue)
         {
-
-            StreamWriter sw;
-            System.DateTime time = DateTime.Now;
-            string shortDate = time.ToShortDateString();
-
-            string donwloadTaskPath = (WebConfigurationManager.AppSettings["logFolder"]);
-            var path = donwloadTaskPath;
-            var subPath = DateTime.Now.ToString("yyyyMMddHHmmss") + "_HoursLogCall";
-            var fileName = subPath + ".txt";
-            var fullPath = Path.Combine(path, fileName);
-            if (!File.Exists(fullPath))
+            lock (logFileLock)
             {
-                sw = new StreamWriter(fullPath);
+                StreamWriter sw;
+                System.DateTime time = DateTime.Now;
+                string shortDate = time.ToShortDateString();
+
+                string donwloadTaskPath = (WebConfigurationManager.AppSettings["logFolder"]);
+                var path = donwloadTaskPath;
+                var subPath = DateTime.Now.ToString("yyyyMMddHHmmss") + "_HoursLogCall";
+                var fileName = subPath + ".txt";
+                var fullPath = Path.Combine(path, fileName);
+                if (!File.Exists(fullPath))
+                {
+                    sw = new StreamWriter(fullPath);
+                }
+                else
+                {
+                    sw = File.AppendText(fullPath);
+                }
+                sw.WriteLine("Data Time:" + DateTime.Now);
+                sw.WriteLine("DATA:" + strvalue);
+                sw.Close();
             }
-            else
-            {
-                sw = File.AppendText(fullPath);
-            }
-            sw.WriteLine("Data Time:" + DateTime.Now);
-            sw.WriteLine("DATA:" + strvalue);
-            sw.Close();
 
 
         }
