@@ -1,6 +1,6 @@
 """Stand-in for the interaction API: answers POST /get-interaction-details.html/v2.0 with the
 records of run/interactions.json whose call_datetime lies within start_date and end_date."""
-import json, os, sys
+import json, os
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 from urllib.parse import urlsplit, parse_qs
 
@@ -34,4 +34,4 @@ class Handler(BaseHTTPRequestHandler):
 
 
 if __name__ == "__main__":
-    ThreadingHTTPServer(("localhost", int(sys.argv[1]) if len(sys.argv) > 1 else 8090), Handler).serve_forever()
+    ThreadingHTTPServer(("localhost", 8090), Handler).serve_forever()

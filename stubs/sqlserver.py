@@ -68,8 +68,7 @@ class Reader:
             self.num("I"), self.num("H")  # user type, flags
             kinds.append(self.type_info())
             self.text(self.num("B"))  # column name, sent empty
-        while self.num("B"):  # optional metadata tokens up to TVP_END
-            pass
+        self.num("B")  # 0x00 ends the metadata
         rows = []
         while self.num("B") == 0x01:
             rows.append({names[i]: self.value(k) for i, k in enumerate(kinds)})
