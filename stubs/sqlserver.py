@@ -101,7 +101,7 @@ class Handler(socketserver.BaseRequestHandler):
         return data
 
     def message(self):
-        kind, payload = None, b""
+        payload = b""
         while True:
             kind, status, length = struct.unpack(">BBH", self.read(8)[:4])
             payload += self.read(length - 8)

@@ -38,9 +38,11 @@ public class HourdataManualTests
         return id;
     }
 
-    static List<JsonNode> Calls(string id) =>
-        (File.Exists(Path.Combine(Run, "sqlserver.jsonl")) ? File.ReadAllLines(Path.Combine(Run, "sqlserver.jsonl")) : [])
-            .Where(l => l.Contains(id)).Select(l => JsonNode.Parse(l)!).ToList();
+    static List<JsonNode> Calls(string id)
+    {
+        var record = Path.Combine(Run, "sqlserver.jsonl");
+        return (File.Exists(record) ? File.ReadAllLines(record) : []).Where(l => l.Contains(id)).Select(l => JsonNode.Parse(l)!).ToList();
+    }
 
     [Fact]
     public async Task PageLoadStoresTheHourAndLogsTheReply()
