@@ -24,7 +24,7 @@ namespace ALRENIA
     public partial class HourdataManual : System.Web.UI.Page
     {
         /// <summary>
-        /// Set on every page load, so each request, postbacks included, gets its own worker thread.
+        /// Set on the first load of the page only; a postback (the button) fetches on the request.
         /// </summary>
         private Thread downloadThread;
         /// <summary>
@@ -58,8 +58,11 @@ namespace ALRENIA
         /// </summary>
         protected void Page_Load(object sender, EventArgs e)
         {
-            downloadThread = new Thread(Download);
-            downloadThread.Start();
+            if (!IsPostBack)
+            {
+                downloadThread = new Thread(Download);
+                downloadThread.Start();
+            }
         }
         private void Download()
         {
@@ -108,7 +111,7 @@ namespace ALRENIA
                 if (!object.ReferenceEquals(null, results))
                 {
                     // Expects a JSON array whose first element holds "interaction_details". Any
-                    // other shape throws, and the outer catch handles it.
+                    // other shape throws, and the outer catch mails it.
                     if (results[0]["interaction_details"] != null)
                     {
                         CallLogFile(replaceJsonResult);
@@ -120,7 +123,9 @@ namespace ALRENIA
             catch (Exception ex)
             {
                 string ErrorSubject = "Garvenix API Exection Error" + 6;
-
+                string emailBody = ex.ToString();
+                // On the worker thread an exception thrown here would end the whole process.
+                try { SendEmailError(ErrorSubject, emailBody); } catch (Exception) { }
             }
 
 
@@ -202,12 +207,11 @@ namespace ALRENIA
 
                     foreach (var item in intid)
                     {
-                        string stringJson = Convert.ToString(item);
-                        // Each element is flattened to text and split on every comma after the
-                        // braces are removed. Each fragment is expected to be one "key": value
-                        // pair. A value that contains a comma or a brace is broken across
-                        // fragments.
-                        string[] strlistarr = Regex.Split(stringJson.Replace("{", "").Replace("}", ""), ",");
+                        // Each property of the element becomes one "key": value fragment, so a
+                        // comma or a brace inside a value stays in it. A JSON null is left out,
+                        // so its cell stays DBNull.
+                        string[] strlistarr = ((JToken)item).Children<JProperty>()
+                            .Where(p => p.Value.Type != JTokenType.Null).Select(p => p.ToString()).ToArray();
                         DataRow rowarr = dt.NewRow();
 
                         foreach (var arrval in strlistarr)
@@ -433,19 +437,22 @@ namespace ALRENIA
                 SmtpServer.Credentials = new System.Net.NetworkCredential(email.From, email.Password);
 
                 SmtpServer.Send(mail);
-
-                // Disposing releases attachment file handles. This runs only when Send succeeds.
-                mail.Dispose();
             }
             catch (Exception ex)
             {
                 throw ex;
             }
+            finally
+            {
+                // Disposing releases attachment file handles and the SMTP connection, also when Send fails.
+                mail.Dispose();
+                SmtpServer.Dispose();
+            }
         }
 
         /// <summary>
-        /// Runs the fetch synchronously on the request thread. Page_Load has already started a
-        /// background fetch for this same postback, so a click fetches the same hour twice.
+        /// Runs the fetch synchronously on the request thread. Page_Load starts no background
+        /// fetch on a postback, so a click fetches the hour once.
         /// </summary>
         protected void Button1_Click(object sender, EventArgs e)
         {

@@ -31,7 +31,7 @@ public class HourdataManualTests
         var hour = DateTime.Now.AddHours(-2).ToString("yyyy-MM-dd HH");
         var before = DateTime.Now.AddHours(-3).ToString("yyyy-MM-dd HH");
         File.WriteAllText(Path.Combine(Run, "interactions.json"), $$"""
-            [{"unique_id": "{{id}}-1", "call_datetime": "{{hour}}:05:30", "call_duration": "120", "agent_name": "Asha", "extra_field": "x"},
+            [{"unique_id": "{{id}}-1", "call_datetime": "{{hour}}:05:30", "call_duration": "120", "agent_name": "Asha, K {lead}", "agent_email": null, "extra_field": "x"},
              {"unique_id": "{{id}}-2", "call_datetime": "{{hour}}:59:59", "call_duration": "n/a"},
              {"unique_id": "{{id}}-3", "call_datetime": "{{before}}:30:00", "call_duration": "60"}]
             """);
@@ -58,7 +58,8 @@ public class HourdataManualTests
         Assert.Equal(120, (int?)rows[0]!["call_duration"]);
         Assert.Null(rows[1]!["call_duration"]);
         Assert.Equal(DateTime.Now.AddHours(-2).ToString("yyyy-MM-dd HH") + ":05:30", (string?)rows[0]!["call_datetime"]);
-        Assert.Equal("Asha", (string?)rows[0]!["agent_name"]);
+        Assert.Equal("Asha, K {lead}", (string?)rows[0]!["agent_name"]);
+        Assert.Null((string?)rows[0]!["agent_email"]);
         Assert.False(rows[0]!.AsObject().ContainsKey("extra_field"));
 
         var log = Poll(() => Directory.GetFiles(Path.Combine(Run, "logs"), "*_HoursLogCall.txt")
@@ -73,6 +74,7 @@ public class HourdataManualTests
     {
         var id = WriteRecords();
         var form = await Http.GetStringAsync(Page);
+        Poll(() => Calls(id).Count == 1 ? "" : null, "the load's call");
         string Field(string name) => WebUtility.HtmlDecode(Regex.Match(form, $"id=\"{name}\" value=\"([^\"]*)\"").Groups[1].Value);
         var post = await Http.PostAsync(Page, new FormUrlEncodedContent(new Dictionary<string, string>
         {
@@ -81,25 +83,37 @@ public class HourdataManualTests
             ["Button1"] = "Button",
         }));
         Assert.Equal(HttpStatusCode.OK, post.StatusCode);
-        // The GET's worker, the postback's worker and the click each store the hour once.
-        Poll(() => Calls(id).Count == 3 ? "" : null, "three calls");
+        // The click stores the hour on the request; the postback starts no second fetch.
+        Thread.Sleep(3000);
+        Assert.Equal(2, Calls(id).Count);
     }
 
-    [Fact]
-    public async Task ApiFailureMailsSupport()
+    static async Task<string> MailAfterLoad(string subject)
     {
-        File.Delete(Path.Combine(Run, "interactions.json"));
         var inbox = Path.Combine(Run, "mail", "new");
         var seen = Directory.Exists(inbox) ? Directory.GetFiles(inbox).ToHashSet() : [];
         await Http.GetAsync(Page);
+        return Poll(() => Directory.Exists(inbox) ? Directory.GetFiles(inbox).Where(f => !seen.Contains(f))
+            .Select(File.ReadAllText).FirstOrDefault(m => m.Contains(subject)) : null, "the alert mail");
+    }
 
-        var mail = Poll(() => Directory.Exists(inbox) ? Directory.GetFiles(inbox).Where(f => !seen.Contains(f))
-            .Select(File.ReadAllText).FirstOrDefault(m => m.Contains("Error1")) : null, "the alert mail");
+    [Fact]
+    public async Task FailuresMailSupport()
+    {
+        File.Delete(Path.Combine(Run, "interactions.json"));
+        var mail = await MailAfterLoad("Error1");
         Assert.Matches(@"(?m)^Subject: .*Error1\r?$", mail);
         Assert.Matches(@"(?m)^From: .*<noreply@alerts\.example>\r?$", mail);
         Assert.Matches(@"(?m)^To: support@alerts\.example\r?$", mail);
         Assert.Contains("Content-Type: text/html", mail);
         Assert.Contains("System.Net.WebException", mail);
         Assert.Contains("(500) Internal Server Error", mail);
+
+        // A failure outside the API call, here a missing log folder, is mailed too.
+        WriteRecords();
+        var logs = Path.Combine(Run, "logs");
+        Directory.Move(logs, logs + "-away");
+        try { Assert.Contains("System.IO.DirectoryNotFoundException", await MailAfterLoad("Error6")); }
+        finally { Directory.Move(logs + "-away", logs); }
     }
 }
