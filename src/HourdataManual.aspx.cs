@@ -143,8 +143,8 @@ namespace ALRENIA
                 System.DateTime time = DateTime.Now;
                 string shortDate = time.ToShortDateString();
 
-                string donwloadTaskPath = (WebConfigurationManager.AppSettings["logFolder"]);
-                var path = donwloadTaskPath;
+                string logFolder = (WebConfigurationManager.AppSettings["logFolder"]);
+                var path = logFolder;
                 var subPath = DateTime.Now.ToString("yyyyMMddHHmmss") + "_HoursLogCall";
                 var fileName = subPath + ".txt";
                 var fullPath = Path.Combine(path, fileName);
@@ -174,7 +174,7 @@ namespace ALRENIA
                 if (!String.IsNullOrWhiteSpace(jsonString))
                 {
                     dynamic array = JsonConvert.DeserializeObject(jsonString);
-                    var intid = array[0]["interaction_details"];
+                    var interactionDetails = array[0]["interaction_details"];
                     // Create a new DataTable.
                     DataTable dt = new DataTable();
                     dt.Columns.Add("unique_id", typeof(string));
@@ -205,32 +205,32 @@ namespace ALRENIA
                     dt.Columns.Add("start_time", typeof(string));
                     dt.Columns.Add("end_time", typeof(string));
 
-                    foreach (var item in intid)
+                    foreach (var item in interactionDetails)
                     {
                         // Each property of the element becomes one "key": value fragment, so a
                         // comma or a brace inside a value stays in it. A JSON null is left out,
                         // so its cell stays DBNull.
-                        string[] strlistarr = ((JToken)item).Children<JProperty>()
+                        string[] fragments = ((JToken)item).Children<JProperty>()
                             .Where(p => p.Value.Type != JTokenType.Null).Select(p => p.ToString()).ToArray();
-                        DataRow rowarr = dt.NewRow();
+                        DataRow row = dt.NewRow();
 
-                        foreach (var arrval in strlistarr)
+                        foreach (var fragment in fragments)
                         {
                             try
                             {
-                                var dataArr = arrval;
+                                var dataArr = fragment;
                                 // The split happens at the first colon, so a value such as
                                 // 12:05:00 stays whole after the key.
-                                var PintotalCount = dataArr.IndexOf(":");
+                                var colonIndex = dataArr.IndexOf(":");
                                 // Cutting one character before the colon drops the key's closing
                                 // quote. For "agent_name": "A", the key becomes agent_name. A
                                 // fragment with no colon gives -1 here, so Substring throws and
                                 // the fragment is skipped.
-                                string par = dataArr.Substring(0, PintotalCount - 1).Replace("\"", "").Trim();
-                                string val = dataArr.Substring(PintotalCount + 1).Replace("\"", "").Trim();
+                                string key = dataArr.Substring(0, colonIndex - 1).Replace("\"", "").Trim();
+                                string value = dataArr.Substring(colonIndex + 1).Replace("\"", "").Trim();
                                 // A key with no matching column throws and is skipped, so extra
                                 // fields in the reply are ignored.
-                                rowarr[par] = val;
+                                row[key] = value;
 
                             }
                             catch (Exception ex)
@@ -242,7 +242,7 @@ namespace ALRENIA
                         }
 
                         // Rows are added even when every field failed, leaving them all DBNull.
-                        dt.Rows.Add(rowarr);
+                        dt.Rows.Add(row);
 
                     }
 
@@ -294,15 +294,15 @@ namespace ALRENIA
         /// <summary>
         /// The body is wrapped in an HTML table, so the exception text is sent as HTML.
         /// </summary>
-        private void SendEmailError(string sub, string boday)
+        private void SendEmailError(string subject, string body)
         {
             Email email = new Email();
             email.From = "noreply@alerts.example";
             email.DisplayName = "noreply";
             email.Password = "SMTP_PASSWORD";
             email.To = "support@alerts.example";
-            email.Body = "<table>\r\n<tr>\r\n<td>\r\nDear All,\r\n<br> \r\n <br>" + boday + "\r\n\r\n<br> \r\n\r\n <br>\r\nRegards,\r\n<br> \r\n\r\n\r\nTeam ACE\r\n</td>\r\n</tr>\r\n</table>";
-            email.Subject = sub;
+            email.Body = "<table>\r\n<tr>\r\n<td>\r\nDear All,\r\n<br> \r\n <br>" + body + "\r\n\r\n<br> \r\n\r\n <br>\r\nRegards,\r\n<br> \r\n\r\n\r\nTeam ACE\r\n</td>\r\n</tr>\r\n</table>";
+            email.Subject = subject;
             SendEmail(email);
         }
         /// <summary>
