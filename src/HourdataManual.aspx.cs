@@ -16,7 +16,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System.Net;
 using System.Net.Mail;
-using System.Text.RegularExpressions;
 using System.Threading;
 
 namespace ALRENIA
@@ -94,7 +93,7 @@ namespace ALRENIA
                     // -1 means no timeout. A stalled reply blocks the worker thread indefinitely.
                     request.Timeout = -1;
                     request.KeepAlive = true;
-                    var response = (HttpWebResponse)request.GetResponse();
+                    var response = request.GetResponse();
                     using (var streamReader = new StreamReader(response.GetResponseStream()))
                     {
                         jsonResult = streamReader.ReadToEnd();
@@ -106,16 +105,15 @@ namespace ALRENIA
                     string emailBody = ex.ToString();
                     SendEmailError(ErrorSubject, emailBody);
                 }
-                var replaceJsonResult = jsonResult;
-                dynamic results = JsonConvert.DeserializeObject(replaceJsonResult);
+                dynamic results = JsonConvert.DeserializeObject(jsonResult);
                 if (!object.ReferenceEquals(null, results))
                 {
                     // Expects a JSON array whose first element holds "interaction_details". Any
                     // other shape throws, and the outer catch mails it.
                     if (results[0]["interaction_details"] != null)
                     {
-                        CallLogFile(replaceJsonResult);
-                        ConvertJsonToDataTable(replaceJsonResult);
+                        CallLogFile(jsonResult);
+                        ConvertJsonToDataTable(jsonResult);
                     }
 
                 }
@@ -140,14 +138,11 @@ namespace ALRENIA
             lock (logFileLock)
             {
                 StreamWriter sw;
-                System.DateTime time = DateTime.Now;
-                string shortDate = time.ToShortDateString();
 
-                string logFolder = (WebConfigurationManager.AppSettings["logFolder"]);
-                var path = logFolder;
+                string logFolder = WebConfigurationManager.AppSettings["logFolder"];
                 var subPath = DateTime.Now.ToString("yyyyMMddHHmmss") + "_HoursLogCall";
                 var fileName = subPath + ".txt";
-                var fullPath = Path.Combine(path, fileName);
+                var fullPath = Path.Combine(logFolder, fileName);
                 if (!File.Exists(fullPath))
                 {
                     sw = new StreamWriter(fullPath);
@@ -218,22 +213,21 @@ namespace ALRENIA
                         {
                             try
                             {
-                                var dataArr = fragment;
                                 // The split happens at the first colon, so a value such as
                                 // 12:05:00 stays whole after the key.
-                                var colonIndex = dataArr.IndexOf(":");
+                                var colonIndex = fragment.IndexOf(":");
                                 // Cutting one character before the colon drops the key's closing
                                 // quote. For "agent_name": "A", the key becomes agent_name. A
                                 // fragment with no colon gives -1 here, so Substring throws and
                                 // the fragment is skipped.
-                                string key = dataArr.Substring(0, colonIndex - 1).Replace("\"", "").Trim();
-                                string value = dataArr.Substring(colonIndex + 1).Replace("\"", "").Trim();
+                                string key = fragment.Substring(0, colonIndex - 1).Replace("\"", "").Trim();
+                                string value = fragment.Substring(colonIndex + 1).Replace("\"", "").Trim();
                                 // A key with no matching column throws and is skipped, so extra
                                 // fields in the reply are ignored.
                                 row[key] = value;
 
                             }
-                            catch (Exception ex)
+                            catch (Exception)
                             {
 
                             }
@@ -413,9 +407,9 @@ namespace ALRENIA
                 // Sends through the local SMTP server on port 25 and authenticates with the
                 // sender's address and password.
                 string smtpServer = "localhost";
-                string port = "25";
+                int port = 25;
                 SmtpServer.Host = smtpServer;
-                SmtpServer.Port = Convert.ToInt32(port);
+                SmtpServer.Port = port;
                 MailAddress NoReply = new MailAddress(email.From, email.DisplayName);
 
                 mail.From = NoReply;
