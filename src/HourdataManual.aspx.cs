@@ -90,8 +90,8 @@ namespace ALRENIA
                     var request = (HttpWebRequest)WebRequest.Create(url);
                     request.Method = "POST";
                     request.Accept = "application/json; charset=utf-8";
-                    // -1 means no timeout. A stalled reply blocks the worker thread indefinitely.
-                    request.Timeout = -1;
+                    // No timeout: a stalled reply blocks the worker thread indefinitely.
+                    request.Timeout = Timeout.Infinite;
                     request.KeepAlive = true;
                     var response = request.GetResponse();
                     using (var streamReader = new StreamReader(response.GetResponseStream()))
